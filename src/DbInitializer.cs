@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Evrania.Logging;
 
 namespace MSW_DbInitTool
@@ -305,10 +306,8 @@ namespace MSW_DbInitTool
 
 	    private void ExecuteScriptInTransaction(string sqlscript, SqlConnection connection)
 	    {
-		    // Splitting on "go" and "GO" matches those letters anywhere, not only on batch
-		    // separator lines, so any text containing them is split too; mixed case like "Go" is
-		    // not split.
-		    var sqlCommmands = sqlscript.Split(new[] { "go", "GO" }, StringSplitOptions.RemoveEmptyEntries);
+		    // Batches are split on lines that hold only GO, in any case.
+		    var sqlCommmands = Regex.Split(sqlscript, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 		    var statements = sqlCommmands.Select(sql => sql.Trim());
 
 		    if (connection != null && connection.State != System.Data.ConnectionState.Open)
@@ -360,7 +359,7 @@ namespace MSW_DbInitTool
 	    /// </summary>
 	    private void ExecuteScript(string sqlScript, SqlConnection connection)
         {
-            var sqlCommmands = sqlScript.Split(new[] { "go", "GO" }, StringSplitOptions.RemoveEmptyEntries);
+            var sqlCommmands = Regex.Split(sqlScript, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
             var statements = sqlCommmands.Select(sql => sql.Trim());
 
             if (connection != null && connection.State != System.Data.ConnectionState.Open)

@@ -1,0 +1,2 @@
+UPDATE [dbo].[GlobalOption] SET [Value] = '10' WHERE [Name] = 'Version'
+GO
