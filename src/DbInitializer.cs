@@ -29,6 +29,9 @@ namespace MSW_DbInitTool
 
         private const string SQLERROR_USER_ALREADY_EXISTS = "15025";
 
+        /// <summary>Scripts are split into batches on lines that hold only GO, in any case.</summary>
+        private static readonly Regex BatchSeparator = new Regex(@"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+
         #endregion
 
         #region Constructor
@@ -306,8 +309,7 @@ namespace MSW_DbInitTool
 
 	    private void ExecuteScriptInTransaction(string sqlscript, SqlConnection connection)
 	    {
-		    // Batches are split on lines that hold only GO, in any case.
-		    var sqlCommmands = Regex.Split(sqlscript, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+		    var sqlCommmands = BatchSeparator.Split(sqlscript);
 		    var statements = sqlCommmands.Select(sql => sql.Trim());
 
 		    if (connection != null && connection.State != System.Data.ConnectionState.Open)
@@ -359,7 +361,7 @@ namespace MSW_DbInitTool
 	    /// </summary>
 	    private void ExecuteScript(string sqlScript, SqlConnection connection)
         {
-            var sqlCommmands = Regex.Split(sqlScript, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            var sqlCommmands = BatchSeparator.Split(sqlScript);
             var statements = sqlCommmands.Select(sql => sql.Trim());
 
             if (connection != null && connection.State != System.Data.ConnectionState.Open)

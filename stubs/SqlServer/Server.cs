@@ -194,13 +194,14 @@ namespace SqlServerStub
                 var known = string.Equals(_login, Server.Admin, StringComparison.OrdinalIgnoreCase)
                     ? Server.AdminPassword
                     : Server.Query(Server.Master, "SELECT password FROM logins WHERE name = @p0", _login) as string;
-                var userOk = known != null && known == Encoding.Unicode.GetString(password);
-                if (userOk && (!Server.Exists(_loginDatabase) || !Server.CanUse(_login, _loginDatabase)))
+                var passwordOk = known != null && known == Encoding.Unicode.GetString(password);
+                var databaseOk = passwordOk && Server.Exists(_loginDatabase) && Server.CanUse(_login, _loginDatabase);
+                if (!databaseOk)
                 {
-                    Error(writer, new ServerError(4060, "Cannot open database \"{0}\" requested by the login. The login failed.", _loginDatabase));
-                }
-                if (!userOk || writer.BaseStream.Length > 0)
-                {
+                    if (passwordOk)
+                    {
+                        Error(writer, new ServerError(4060, "Cannot open database \"{0}\" requested by the login. The login failed.", _loginDatabase));
+                    }
                     Error(writer, new ServerError(18456, "Login failed for user '{0}'.", _login));
                     Done(writer, 0xFD, 2, 0);
                 }
@@ -498,24 +499,27 @@ namespace SqlServerStub
                 Server.Query(_db, "ROLLBACK");
                 _transaction = 0;
             }
-            if (!string.Equals(_database, _loginDatabase, StringComparison.OrdinalIgnoreCase))
+            if (!Uses(_loginDatabase))
             {
-                _db.Dispose();
-                _db = Server.Open(_loginDatabase);
-                _database = _loginDatabase;
+                Enter(_loginDatabase);
             }
         }
 
         private void SwitchTo(BinaryWriter writer, string database)
         {
             var old = _database ?? string.Empty;
+            Enter(database);
+            Token(writer, 0xE3, w => { w.Write((byte)1); BVarChar(w, database); BVarChar(w, old); });
+        }
+
+        private void Enter(string database)
+        {
             if (_db != null)
             {
                 _db.Dispose();
             }
             _db = Server.Open(database);
             _database = database;
-            Token(writer, 0xE3, w => { w.Write((byte)1); BVarChar(w, database); BVarChar(w, old); });
         }
 
         private bool Uses(string database)

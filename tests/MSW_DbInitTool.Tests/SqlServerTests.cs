@@ -67,7 +67,7 @@ namespace MSW_DbInitTool.Tests
         {
             var catalog = NewName("shop");
             Assert.Equal(0, Create(catalog).ExitCode);
-            AsAdmin(catalog, "UPDATE [dbo].[GlobalOption] SET [Value] = @version WHERE [Name] = @name", "9");
+            SetVersion(catalog, "9");
 
             var result = Create(catalog);
 
@@ -81,7 +81,7 @@ namespace MSW_DbInitTool.Tests
         {
             var catalog = NewName("shop");
             Assert.Equal(0, Create(catalog).ExitCode);
-            AsAdmin(catalog, "UPDATE [dbo].[GlobalOption] SET [Value] = @version WHERE [Name] = @name", "2");
+            SetVersion(catalog, "2");
             AsAdmin(catalog, "CREATE TABLE [dbo].[Leftover] ([Id] INT NULL)");
 
             var result = Create(catalog);
@@ -95,7 +95,7 @@ namespace MSW_DbInitTool.Tests
         public void CreatesTheDatabaseFromAConnectionString()
         {
             var catalog = NewName("web");
-            var connectionString = string.Format("Data Source={0};Initial Catalog={1};User ID={1};Password=Pw_{1}", _server.Host, catalog);
+            var connectionString = string.Format("Data Source={0};Initial Catalog={1};User ID={1};Password={2}", _server.Host, catalog, Password(catalog));
 
             var result = Tool.Run("-d", "mssql", "-s", connectionString, "-a", StandInServer.Admin, "-w", StandInServer.AdminPassword);
 
@@ -105,15 +105,20 @@ namespace MSW_DbInitTool.Tests
 
         private Tool.Result Create(string catalog)
         {
-            return Tool.Run("-d", "mssql", "-h", _server.Host, "-c", catalog, "-u", catalog, "-p", "Dragon1" + catalog,
+            return Tool.Run("-d", "mssql", "-h", _server.Host, "-c", catalog, "-u", catalog, "-p", Password(catalog),
                 "-a", StandInServer.Admin, "-w", StandInServer.AdminPassword);
         }
 
-        /// <summary>Reads the version as the application login, with the password that Create gives it.</summary>
+        /// <summary>The application login's password: it holds "go", as the catalog may.</summary>
+        private static string Password(string catalog)
+        {
+            return "Dragon1" + catalog;
+        }
+
+        /// <summary>Reads the version as the application login, named after its catalog.</summary>
         private string ReadVersion(string catalog)
         {
-            var password = catalog.StartsWith("web") ? "Pw_" + catalog : "Dragon1" + catalog;
-            using (var connection = Connect(catalog, catalog, password))
+            using (var connection = Connect(catalog, catalog, Password(catalog)))
             using (var command = new SqlCommand("SELECT [Value] FROM [dbo].[GlobalOption] WHERE [Name] = @name", connection))
             {
                 command.Parameters.AddWithValue("@name", "Version");
@@ -121,16 +126,18 @@ namespace MSW_DbInitTool.Tests
             }
         }
 
-        private void AsAdmin(string catalog, string sql, string version = null)
+        private void SetVersion(string catalog, string version)
+        {
+            AsAdmin(catalog, "UPDATE [dbo].[GlobalOption] SET [Value] = @version WHERE [Name] = @name",
+                new SqlParameter("@version", version), new SqlParameter("@name", "Version"));
+        }
+
+        private void AsAdmin(string catalog, string sql, params SqlParameter[] parameters)
         {
             using (var connection = Connect(catalog, StandInServer.Admin, StandInServer.AdminPassword))
             using (var command = new SqlCommand(sql, connection))
             {
-                if (version != null)
-                {
-                    command.Parameters.AddWithValue("@version", version);
-                    command.Parameters.AddWithValue("@name", "Version");
-                }
+                command.Parameters.AddRange(parameters);
                 command.ExecuteNonQuery();
             }
         }
