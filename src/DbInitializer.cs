@@ -28,6 +28,7 @@ namespace MSW_DbInitTool
         #region Errors
 
         private const string SQLERROR_USER_ALREADY_EXISTS = "15025";
+        private const string SQLERROR_CANNOT_OPEN_DATABASE = "4060";
 
         /// <summary>Scripts are split into batches on lines that hold only GO, in any case.</summary>
         private static readonly Regex BatchSeparator = new Regex(@"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
@@ -103,8 +104,8 @@ namespace MSW_DbInitTool
         {
             int installedDbVersion = GetInstalledDbVersion();
 
-	        // Version 0 also covers any failure to read the version, so an unreachable server or a
-	        // missing GlobalOption row leads to a drop and rebuild.
+	        // Version 0 means the catalog could not be opened; any other failure to read the
+	        // version is thrown, so an existing database is not dropped.
 	        if ((installedDbVersion == 0) || (installedDbVersion == 2))
 	        {
                 _log.Info("Initializing the database for first use - Installed DB Version {0} - Current DB Version {1}",
@@ -234,12 +235,16 @@ namespace MSW_DbInitTool
 					command.CommandText = sql;
 					var value = command.ExecuteScalar();
 					// The Value column is cast to string; a null, non-text or non-numeric value
-					// throws and is reported as version 0 by the catch below.
+					// throws, and the error is passed on.
 					return Int32.Parse((string)value);
 				}
 			}
-			catch
+			catch (SqlException ex)
 			{
+				if (ex.Number != Convert.ToInt32(SQLERROR_CANNOT_OPEN_DATABASE))
+				{
+					throw;
+				}
 				if (_log.IsDebugEnabled)
 				{
                     _log.Info("Database doesnt exist. GetInstalledDbVersion returning version 0");

@@ -92,6 +92,19 @@ namespace MSW_DbInitTool.Tests
         }
 
         [Fact]
+        public void AnUnreadableVersionFailsAndKeepsTheDatabase()
+        {
+            var catalog = NewName("shop");
+            Assert.Equal(0, Create(catalog).ExitCode);
+            AsAdmin(catalog, "DELETE FROM [dbo].[GlobalOption] WHERE [Name] = @name", new SqlParameter("@name", "Version"));
+
+            var result = Create(catalog);
+
+            Assert.True(result.ExitCode == 255, result.ToString());
+            Assert.Null(ReadVersion(catalog));
+        }
+
+        [Fact]
         public void CreatesTheDatabaseFromAConnectionString()
         {
             var catalog = NewName("web");
