@@ -361,8 +361,8 @@ namespace MSW_DbInitTool
 	    }
 
 	    /// <summary>
-	    /// Runs statements without a transaction; SQL errors are caught per statement and execution
-	    /// continues with the next one.
+	    /// Runs statements without a transaction; a login that already exists is ignored, and any
+	    /// other SQL error stops the script.
 	    /// </summary>
 	    private void ExecuteScript(string sqlScript, SqlConnection connection)
         {
@@ -400,6 +400,10 @@ namespace MSW_DbInitTool
                                 {
                                     _log.Info("User {0} already exists. Ignoring.", _userName);
                                 }
+                            }
+                            else
+                            {
+                                throw;
                             }
                         }
                     }

@@ -106,6 +106,7 @@ namespace SqlServerStub
         private static readonly Regex Use = Statement(@"USE\s+NAME");
         private static readonly Regex CreateUser = Statement(@"CREATE\s+USER\s+NAME\s+FOR\s+LOGIN\s+NAME");
         private static readonly Regex AddMember = Statement(@"ALTER\s+ROLE\s+NAME\s+ADD\s+MEMBER\s+NAME");
+        private static readonly Regex IfDatabaseExists = Statement(@"IF\s+DB_ID\(N?'((?:[^']|'')*)'\)\s+IS\s+NOT\s+NULL\s+(.+)");
         private static readonly Regex DboPrefix = new Regex(@"(\[(?:[^\]]|\]\])+\]\.)?\[dbo\]\.", RegexOptions.IgnoreCase);
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static long _lastTransaction;
@@ -289,7 +290,15 @@ namespace SqlServerStub
         {
             sql = sql.TrimEnd(';', ' ', '\r', '\n', '\t');
             Match m;
-            if ((m = CreateDatabase.Match(sql)).Success)
+            if ((m = IfDatabaseExists.Match(sql)).Success)
+            {
+                if (Server.Exists(m.Groups[1].Value.Replace("''", "'")))
+                {
+                    Batch(writer, m.Groups[2].Value, values, done);
+                    return;
+                }
+            }
+            else if ((m = CreateDatabase.Match(sql)).Success)
             {
                 var name = Unquote(m, 1);
                 if (Server.Exists(name))
