@@ -288,9 +288,10 @@ namespace MSW_DbInitTool
             using (var connection = new SqlConnection(_connectionStringBuilder.ConnectionString))
             {
                 var initDatabaseSQL = GetScriptFromResource("mssql-base_init.sql");
-                // Placeholders are {0} catalog, {1} login name and {2} password, inserted as text
-                // into the SQL.
-                initDatabaseSQL = string.Format(initDatabaseSQL, _catalog, _userName, _userPassword);
+                // Placeholders are {0} catalog, {1} login name and {2} password; the login name
+                // goes between brackets and the password between quotes, each escaped for them.
+                initDatabaseSQL = string.Format(initDatabaseSQL, _catalog, (_userName ?? string.Empty).Replace("]", "]]"),
+                    (_userPassword ?? string.Empty).Replace("'", "''"));
 
                 ExecuteScript(initDatabaseSQL, connection);
 
@@ -306,7 +307,7 @@ namespace MSW_DbInitTool
 			// catalog.
 			connection.ChangeDatabase(_catalog);
 			var schemaSQL = GetScriptFromResource("mssql-base_schema.sql");
-			schemaSQL = string.Format(schemaSQL, _userName);
+			schemaSQL = string.Format(schemaSQL, _userName.Replace("]", "]]"));
 			ExecuteScriptInTransaction(schemaSQL, connection);
             _log.Info("Finished setting up the schema for newly created database - DB Name {0}", _catalog);
 			
@@ -385,7 +386,7 @@ namespace MSW_DbInitTool
                             if (_log.IsDebugEnabled)
                             {
                                 _log.Info("Executing command - {0}",
-                                    string.IsNullOrEmpty(_userPassword) ? s : s.Replace(_userPassword, "********"));
+                                    string.IsNullOrEmpty(_userPassword) ? s : s.Replace(_userPassword.Replace("'", "''"), "********"));
                             }
 
                             command.ExecuteNonQuery();

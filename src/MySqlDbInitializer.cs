@@ -315,8 +315,7 @@ namespace MSW_DbInitTool
         }
 
         /// <summary>
-        /// Statements run one by one; database errors are caught per statement and execution
-        /// continues with the next.
+        /// Statements run one by one; a database error stops the script.
         /// </summary>
         private void ExecuteScript(string sqlScript, IDbConnection connection)
         {
@@ -355,6 +354,10 @@ namespace MSW_DbInitTool
                                 {
                                     _log.Info("User {0} already exists. Ignoring.", _userName);
                                 }
+                            }
+                            else
+                            {
+                                throw;
                             }
                         }
                     }

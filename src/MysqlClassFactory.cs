@@ -38,7 +38,7 @@ namespace MSW_DbInitTool
 
             var connectionType = _assembly.GetType("MySql.Data.MySqlClient.MySqlConnection");
             // The connection string is passed as the constructor argument.
-            var conn = Activator.CreateInstance(connectionType, connectionString) as IDbConnection;
+            var conn = connectionType == null ? null : Activator.CreateInstance(connectionType, connectionString) as IDbConnection;
 
             if (conn == null )
                 throw new TypeLoadException("Cannot find MySqlConnection class");
