@@ -27,8 +27,8 @@ namespace MSW_DbInitTool
 
         #region Errors
 
-        private const string SQLERROR_USER_ALREADY_EXISTS = "15025";
-        private const string SQLERROR_CANNOT_OPEN_DATABASE = "4060";
+        private const int SQLERROR_USER_ALREADY_EXISTS = 15025;
+        private const int SQLERROR_CANNOT_OPEN_DATABASE = 4060;
 
         /// <summary>Scripts are split into batches on lines that hold only GO, in any case.</summary>
         private static readonly Regex BatchSeparator = new Regex(@"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
@@ -142,8 +142,7 @@ namespace MSW_DbInitTool
 			{
 				_log.Info("Applying upgrades ...");
 				var upgradeScriptResources = GetSQLUpgradeScripts();
-				var upgradeScripts = upgradeScriptResources;
-				if (upgradeScripts.Length > 0)
+				if (upgradeScriptResources.Length > 0)
 				{
 					// Upgrades connect as the application login on the target catalog, so the
 					// scripts run with that login's permissions rather than the admin's.
@@ -169,7 +168,6 @@ namespace MSW_DbInitTool
 
         private System.Collections.Generic.List<string> GetAllSQLResources()
         {
-            var executingAssembly = Assembly.GetExecutingAssembly();
             var resourceList = new System.Collections.Generic.List<string>();
             var resourceNames = Assembly.GetExecutingAssembly().GetManifestResourceNames();
 
@@ -241,7 +239,7 @@ namespace MSW_DbInitTool
 			}
 			catch (SqlException ex)
 			{
-				if (ex.Number != Convert.ToInt32(SQLERROR_CANNOT_OPEN_DATABASE))
+				if (ex.Number != SQLERROR_CANNOT_OPEN_DATABASE)
 				{
 					throw;
 				}
@@ -395,7 +393,7 @@ namespace MSW_DbInitTool
                         {
                             //We're swallowing this one since a create login statement
                             //can return an error if the object already exists.
-                            if (ex.Number == Convert.ToInt32(SQLERROR_USER_ALREADY_EXISTS))
+                            if (ex.Number == SQLERROR_USER_ALREADY_EXISTS)
                             {
                                 if (_log.IsDebugEnabled)
                                 {
@@ -416,10 +414,10 @@ namespace MSW_DbInitTool
         {
             // The resource name is fixed to the MSW_DbInitTool.sql.mssql prefix; an unknown name
             // yields a null stream and the StreamReader constructor throws.
-            var xmlstream = Assembly.GetExecutingAssembly()
+            var scriptStream = Assembly.GetExecutingAssembly()
                                     .GetManifestResourceStream("MSW_DbInitTool.sql.mssql." + resourceName);
 
-            using (var reader = new StreamReader(xmlstream))
+            using (var reader = new StreamReader(scriptStream))
             {
                 return reader.ReadToEnd();
             }

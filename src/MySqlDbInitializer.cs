@@ -129,8 +129,7 @@ namespace MSW_DbInitTool
             {
                 _log.Info("Applying upgrades ...");
                 var upgradeScriptResources = GetSQLUpgradeScripts();
-                var upgradeScripts = upgradeScriptResources;
-                if (upgradeScripts.Length > 0)
+                if (upgradeScriptResources.Length > 0)
                 {
                     // Upgrades connect as the application user on the target database.
                     _connectionStringBuilder.Database = _catalog;
@@ -155,7 +154,6 @@ namespace MSW_DbInitTool
 
         private System.Collections.Generic.List<string> GetAllSQLResources()
         {
-            var executingAssembly = Assembly.GetExecutingAssembly();
             var resourceList = new System.Collections.Generic.List<string>();
             var resourceNames = Assembly.GetExecutingAssembly().GetManifestResourceNames();
 
@@ -371,9 +369,9 @@ namespace MSW_DbInitTool
             // scripts and upgrades must share the sql.mysql resource folder.
             var fullResourceName = string.Format("{0}.{1}", _upgradeScriptPrefix, resourceName);
 
-            using (var xmlstream = Assembly.GetExecutingAssembly().GetManifestResourceStream(fullResourceName))
+            using (var scriptStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(fullResourceName))
             {
-                using (var reader = new StreamReader(xmlstream))
+                using (var reader = new StreamReader(scriptStream))
                 {
                     return reader.ReadToEnd();
                 }

@@ -29,7 +29,7 @@ namespace MSW_DbInitTool
         private static void Main(String[] args)
         {
             Options options = new Options();
-			var parser = new Parser(system => system.HelpWriter = Console.Error);
+			var parser = new Parser(settings => settings.HelpWriter = Console.Error);
 
 			// The log is configured before parsing so that every later step, including failures
 			// inside Run, can write to it; console logging stays off because Run writes its own
@@ -95,7 +95,7 @@ namespace MSW_DbInitTool
                 Console.Error.WriteLine("Database creation failed. Error : {0}", exc.Message);
                 // The log keeps the full exception with its stack trace, while the console and
                 // standard error show only the message.
-                Program._log.Error("\nDatabase creation failed. Error : {0}\n", new object[] { exc.ToString() });
+                Program._log.Error("\nDatabase creation failed. Error : {0}\n", exc.ToString());
                 return false;
             }
 
@@ -123,7 +123,7 @@ namespace MSW_DbInitTool
             if (dbInitializer.DatabaseUpgraded)
             {
                 Console.WriteLine("\nDatabase update was successful.\n");
-                Program._log.Info("\nDatabase update was successful.\n", new object[0]);
+                Program._log.Info("\nDatabase update was successful.\n");
 
                 // Only the DatabaseUpgraded flag read after ConfigureDb tells an upgrade from a
                 // fresh creation, so it must be read after ConfigureDb returns.
@@ -132,7 +132,7 @@ namespace MSW_DbInitTool
             else
             {
                 Console.WriteLine("\nDatabase creation was successful.\n");
-                Program._log.Info("\nDatabase creation was successful.\n", new object[0]);
+                Program._log.Info("\nDatabase creation was successful.\n");
 
                 Program._exitCode = 0;
             }
@@ -155,14 +155,14 @@ namespace MSW_DbInitTool
             if (dbInitializer.DatabaseUpgraded)
             {
                 Console.WriteLine("\nDatabase update was successful.\n");
-                Program._log.Info("\nDatabase update was successful.\n", new object[0]);
+                Program._log.Info("\nDatabase update was successful.\n");
 
                 Program._exitCode = 1;
             }
             else
             {
                 Console.WriteLine("\nDatabase creation was successful.\n");
-                Program._log.Info("\nDatabase creation was successful.\n", new object[0]);
+                Program._log.Info("\nDatabase creation was successful.\n");
 
                 Program._exitCode = 0;
             }
