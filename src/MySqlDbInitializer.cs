@@ -92,7 +92,7 @@ namespace MSW_DbInitTool
                 _log.Debug("Connector location: {0}", connectorLocation);
             }
 
-            // As on SQL Server, any failure to read the version yields 0 and triggers
+            // Unlike on SQL Server, any failure to read the version yields 0 and triggers
             // initialization; no drop step runs here.
             var installedDbVersion = GetInstalledDbVersion();
 

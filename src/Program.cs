@@ -73,7 +73,7 @@ namespace MSW_DbInitTool
             try
             {
                 // DBMS has no Required flag, so a missing -d option leaves it null and this call
-                // throws before the try block can catch it.
+                // throws, which the catch below reports as a failed creation.
                 switch (options.DBMS.ToLowerInvariant())
                 {
                     case "mssql":
